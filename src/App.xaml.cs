@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace XboardVpn;
+
+public partial class App : Application
+{
+}
