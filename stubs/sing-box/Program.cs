@@ -1,7 +1,10 @@
 // Stand-in for sing-box: `run -c <config>` serves the config's Clash API on its
-// external_controller (groups, selection, delay tests by a TCP connect, connections).
+// external_controller (groups, selection, delay tests by a TCP connect, connections), and takes
+// HTTP proxy requests on its mixed and http inbounds, routed by route.rules. It forwards nothing.
 using System.Diagnostics;
+using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json.Nodes;
 
 var config = JsonNode.Parse(File.ReadAllText(args[Array.IndexOf(args, "-c") + 1]))!.AsObject();
@@ -11,6 +14,15 @@ var outbounds = config["outbounds"]!.AsArray().Select(o => o!.AsObject()).ToDict
 var chosen = new Dictionary<string, string>();
 var history = outbounds.Keys.ToDictionary(t => t, _ => new JsonArray());
 var gate = new object();
+var connections = new Dictionary<string, JsonObject>();
+long uploadTotal = 0;
+foreach (var inbound in config["inbounds"]?.AsArray() ?? [])
+    if (Str(inbound!, "type") is "mixed" or "http")
+    {
+        var listener = new TcpListener(IPAddress.Parse(Str(inbound!, "listen")), inbound!["listen_port"]!.GetValue<int>());
+        listener.Start();
+        _ = AcceptAsync(listener);
+    }
 
 var app = WebApplication.Create();
 app.Use(async (ctx, next) =>
@@ -71,14 +83,22 @@ app.MapGet("/proxies/{tag}/delay", async (string tag, int timeout) =>
     return Results.Json(new { delay });
 });
 app.MapGet("/connections", () =>
-    Results.Text(new JsonObject { ["uploadTotal"] = 0, ["downloadTotal"] = 0, ["connections"] = new JsonArray() }.ToJsonString(), "application/json"));
+{
+    lock (gate)
+        return Results.Text(new JsonObject
+        {
+            ["uploadTotal"] = uploadTotal,
+            ["downloadTotal"] = 0,
+            ["connections"] = new JsonArray(connections.Values.Select(c => c.DeepClone()).ToArray()),
+        }.ToJsonString(), "application/json");
+});
 app.Run("http://" + Str(api, "external_controller"));
 
 static string Str(JsonNode node, string key) => node[key]?.GetValue<string>() ?? "";
 
 static bool IsGroup(JsonObject o) => Str(o, "type") is "selector" or "urltest";
 
-static string[] Members(JsonObject o) => o["outbounds"]?.AsArray().Select(m => m!.GetValue<string>()).ToArray() ?? [];
+static string[] Members(JsonNode o, string key = "outbounds") => o[key]?.AsArray().Select(m => m!.GetValue<string>()).ToArray() ?? [];
 
 static string ClashType(string type) => type switch
 {
@@ -107,4 +127,73 @@ List<string> Chain(string tag)
     var chain = new List<string> { tag };
     while (outbounds.TryGetValue(chain[0], out var o) && IsGroup(o)) chain.Insert(0, Now(chain[0]));
     return chain;
+}
+
+// The first domain or domain_suffix rule that matches names the outbound; rules of other kinds
+// are passed over. With none matching, route.final is taken, else the first outbound.
+(string Outbound, string Rule, string Payload) Route(string host)
+{
+    var route = config["route"];
+    foreach (var rule in route?["rules"]?.AsArray() ?? [])
+    {
+        string? domain = Members(rule!, "domain").FirstOrDefault(d => d == host);
+        if (domain != null) return (Str(rule!, "outbound"), "domain", domain);
+        string? suffix = Members(rule!, "domain_suffix").FirstOrDefault(d => host == d || host.EndsWith("." + d));
+        if (suffix != null) return (Str(rule!, "outbound"), "domain_suffix", suffix);
+    }
+    string final = route?["final"] != null ? Str(route, "final") : outbounds.Keys.First();
+    return (final, "final", final);
+}
+
+async Task AcceptAsync(TcpListener listener)
+{
+    while (true) _ = ServeAsync(await listener.AcceptTcpClientAsync());
+}
+
+// Answers 200 and holds the connection, counting what the client sends as upload, until it closes.
+async Task ServeAsync(TcpClient client)
+{
+    using var _ = client;
+    var stream = client.GetStream();
+    var buffer = new byte[8192];
+    string head = "";
+    int read;
+    while (!head.Contains("\r\n\r\n") && (read = await stream.ReadAsync(buffer)) > 0) head += Encoding.Latin1.GetString(buffer, 0, read);
+    string[] parts = head.Split(' ');
+    if (parts.Length < 3) return;
+    // CONNECT names host:port; an absolute http:// request line is taken the same way, on port 80.
+    var target = new Uri(parts[0] == "CONNECT" ? "tcp://" + parts[1] : parts[1]);
+    string id = Guid.NewGuid().ToString();
+    long upload = head.Length - head.IndexOf("\r\n\r\n") - 4;
+    JsonObject connection;
+    lock (gate)
+    {
+        var (outbound, rule, payload) = Route(target.Host);
+        connections[id] = connection = new JsonObject
+        {
+            ["id"] = id,
+            ["metadata"] = new JsonObject { ["network"] = "tcp", ["host"] = target.Host, ["destinationPort"] = target.Port },
+            ["chains"] = new JsonArray(Chain(outbound).Select(t => (JsonNode?)t).ToArray()),
+            ["rule"] = rule,
+            ["rulePayload"] = payload,
+            ["upload"] = upload,
+            ["download"] = 0,
+        };
+        uploadTotal += upload;
+    }
+    try
+    {
+        await stream.WriteAsync("HTTP/1.1 200 Connection established\r\n\r\n"u8.ToArray());
+        while ((read = await stream.ReadAsync(buffer)) > 0)
+            lock (gate)
+            {
+                connection["upload"] = upload += read;
+                uploadTotal += read;
+            }
+    }
+    catch (IOException) { }
+    finally
+    {
+        lock (gate) connections.Remove(id);
+    }
 }

@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json.Nodes;
 using XboardVpn.ViewModels;
+using XboardVpn.Vpn;
 
 namespace XboardVpn.Tests;
 
@@ -21,6 +23,20 @@ public sealed class JobTests : IClassFixture<PanelFixture>, IDisposable
         await LoginAsync("demo-password");
         await _vm.ConnectAsync();
         await WaitFor(() => _vm.Regions.Any(r => r.Nodes.Count == 4));
+    }
+
+    /// Sends a CONNECT through the profile's mixed inbound, as a browser would, and waits for it in
+    /// the Connections list. Each call takes a new host, so no earlier entry can answer for it.
+    private async Task<ConnectionInfo> RequestAsync(string host)
+    {
+        // After a restart the inbound is up once the Clash API answers.
+        await WaitFor(() => Proxies() != null);
+        using var client = new TcpClient("127.0.0.1", 7890);
+        await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes($"CONNECT {host}:443 HTTP/1.1\r\n\r\n"));
+        await client.GetStream().ReadAsync(new byte[64]);
+        ConnectionInfo? found = null;
+        await WaitFor(() => (found = _vm.Connections.FirstOrDefault(c => c.Target == host + ":443")) != null);
+        return found!;
     }
 
     /// The runtime's own view of its groups, or null when no runtime answers.
@@ -124,5 +140,55 @@ public sealed class JobTests : IClassFixture<PanelFixture>, IDisposable
         _vm.Disconnect();
         Assert.Empty(_vm.Regions);
         Assert.Null(Proxies());
+    }
+
+    [Fact]
+    public async Task Connections_ListTheTargetAndTheChosenNode()
+    {
+        await ConnectAsync();
+        await _vm.SelectNodeAsync("Proxy", "Frankfurt");
+        var connection = await RequestAsync("shop.example.com");
+        Assert.Equal("Frankfurt", connection.Outbound);
+        Assert.False(connection.IsDirect);
+    }
+
+    [Fact]
+    public async Task DirectRule_SendsItsDomainDirectUntilRemoved()
+    {
+        await ConnectAsync();
+        await _vm.AddDirectRuleAsync(" example.net ");
+        Assert.Equal(["example.net"], _vm.DirectRules);
+        Assert.Equal("direct", (await RequestAsync("a.example.net")).Outbound);
+        await _vm.RemoveDirectRuleAsync("example.net");
+        Assert.Equal("Tokyo", (await RequestAsync("b.example.net")).Outbound);
+    }
+
+    [Fact]
+    public async Task ProxyRule_StandsBeforeTheProfilesDirectRuleUntilRemoved()
+    {
+        await ConnectAsync();
+        await _vm.AddProxyRuleAsync("home.example");
+        Assert.Equal("Tokyo", (await RequestAsync("a.home.example")).Outbound);
+        await _vm.RemoveProxyRuleAsync("home.example");
+        Assert.Equal("direct", (await RequestAsync("b.home.example")).Outbound);
+    }
+
+    [Fact]
+    public async Task GlobalMode_ProxiesWhatTheRulesSendDirect_SmartBringsThemBack()
+    {
+        await ConnectAsync();
+        await _vm.SetProxyModeAsync(ProxyMode.Global);
+        Assert.Equal("Tokyo", (await RequestAsync("a.home.example")).Outbound);
+        await _vm.SetProxyModeAsync(ProxyMode.Smart);
+        Assert.Equal("direct", (await RequestAsync("b.home.example")).Outbound);
+    }
+
+    [Fact]
+    public async Task BlankRule_IsIgnored()
+    {
+        await _vm.AddProxyRuleAsync("  ");
+        await _vm.AddDirectRuleAsync("");
+        Assert.Empty(_vm.ProxyRules);
+        Assert.Empty(_vm.DirectRules);
     }
 }
