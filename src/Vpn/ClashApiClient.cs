@@ -82,11 +82,11 @@ public sealed class ClashApiClient : IDisposable
         int count = conns?.Count ?? 0;
 
         // Rates are deltas against the previous poll.
-        long rx = _lastUp == 0 ? 0 : Math.Max(0, up - _lastUp);
-        long tx = _lastDown == 0 ? 0 : Math.Max(0, down - _lastDown);
+        long upRate = _lastUp == 0 ? 0 : Math.Max(0, up - _lastUp);
+        long downRate = _lastDown == 0 ? 0 : Math.Max(0, down - _lastDown);
         _lastUp = up;
         _lastDown = down;
-        TrafficUpdated?.Invoke(new TrafficStats(rx, tx, up, down, count));
+        TrafficUpdated?.Invoke(new TrafficStats(upRate, downRate, up, down, count));
         if (conns != null) ConnectionsUpdated?.Invoke(ParseConnections(conns));
     }
 
